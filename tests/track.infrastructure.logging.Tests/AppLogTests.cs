@@ -15,10 +15,14 @@ namespace track.infrastructure.logging.Tests
         private static readonly string LogsDir = Path.Combine(AppContext.BaseDirectory, "Logs");
         private static readonly string RunId = Guid.NewGuid().ToString("N");
 
-        public AppLogTests()
+        static AppLogTests()
         {
             AppLog.SetPerClientFileLogging(true);
             AppLog.SetGeneralLogFileName(GeneralFileName);
+        }
+
+        public AppLogTests()
+        {
             AppLog.Reconfigure();
         }
 
