@@ -7,8 +7,6 @@ using Serilog;
 using Serilog.Context;
 using Serilog.Events;
 using Serilog.Core;
-using Serilog.Formatting;
-using Serilog.Formatting.Display;
 
 namespace track.infrastructure.logging
 {
@@ -229,7 +227,7 @@ namespace track.infrastructure.logging
                             shared: false,
                             buffered: false,
                             flushToDiskInterval: TimeSpan.FromSeconds(1),
-                            rollingInterval: Serilog.RollingInterval.Infinite)
+                            rollingInterval: RollingInterval.Infinite)
                         .CreateLogger();
                 }
 
